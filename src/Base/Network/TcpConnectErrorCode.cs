@@ -1,0 +1,8 @@
+namespace Brireria.Base.Network;
+
+public enum TcpConnectErrorCode
+{
+    Success,
+    ConnectFailed,
+    Disconnected
+}

@@ -1,0 +1,7 @@
+namespace brireria.Core.Device.Model.Auth;
+
+public enum LoginType
+{
+    Sysset,
+    BizLogic
+}

@@ -1,0 +1,8 @@
+namespace brireria.Core.Device.Model.Device;
+
+public enum DeviceStatus
+{
+    Offline,
+    OnlineNotLogged,
+    OnlineLogged
+}

@@ -1,0 +1,7 @@
+namespace brireria.Core.Device.Model.Device;
+
+public enum GroupType
+{
+    Device,
+    Program
+}
