@@ -103,7 +103,7 @@ public class DeviceDiscovery
     {
         lock (_searchIps)
         {
-            return ip != null && _searchIps.Contains(ip);
+            return _searchIps.Contains(ip);
         }
     }
 
