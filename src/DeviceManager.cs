@@ -1093,7 +1093,7 @@ public class DeviceManager
         if (isRestarting &&
             (deviceModel.Status == DeviceStatus.OnlineLogged || deviceModel.Status == DeviceStatus.OnlineNotLogged))
         {
-            Brireria.Base.Log.NLogHelper.LogInfo($"设备{deviceModel.Sn}重启完成并已上线，从重启列表中移除");
+            NLogHelper.LogInfo($"设备{deviceModel.Sn}重启完成并已上线，从重启列表中移除");
             RemoveRestartingDevice(deviceModel.Sn);
             // 重置设备操作状态为正常
             UpdateDeviceAction(deviceModel.Sn, DeviceAction.None);
@@ -1107,7 +1107,7 @@ public class DeviceManager
                  deviceModel.Status == DeviceStatus.Offline && 
                  oldDeviceModel.Status != DeviceStatus.Offline)
         {
-            Brireria.Base.Log.NLogHelper.LogInfo($"设备{deviceModel.Sn}重启离线，添加到重启列表中");
+            NLogHelper.LogInfo($"设备{deviceModel.Sn}重启离线，添加到重启列表中");
             AddRestartingDevice(deviceModel.Sn);
             Application.Current.Dispatcher.InvokeAsync(() =>
             {
@@ -1128,7 +1128,7 @@ public class DeviceManager
             if (!_restartingDevices.ContainsKey(deviceSn))
             {
                 _restartingDevices[deviceSn] = DateTime.Now;
-                Brireria.Base.Log.NLogHelper.LogInfo($"设备{deviceSn}添加到重启列表，启动120秒计时器。当前重启设备数：{_restartingDevices.Count}");
+                NLogHelper.LogInfo($"设备{deviceSn}添加到重启列表，启动120秒计时器。当前重启设备数：{_restartingDevices.Count}");
                 
                 // 启动120秒计时器
                 StartDeviceRestartTimer(deviceSn);
@@ -1147,7 +1147,7 @@ public class DeviceManager
             {
                 // 停止对应的计时器
                 StopDeviceRestartTimer(deviceSn);
-                Brireria.Base.Log.NLogHelper.LogInfo($"设备{deviceSn}从重启列表中移除。剩余重启设备数：{_restartingDevices.Count}");
+                NLogHelper.LogInfo($"设备{deviceSn}从重启列表中移除。剩余重启设备数：{_restartingDevices.Count}");
             }
         }
     }
@@ -1170,7 +1170,7 @@ public class DeviceManager
             // 清除状态字典和计时器字典
             _deviceRestartTimers.Clear();
             _restartingDevices.Clear();
-            Brireria.Base.Log.NLogHelper.LogInfo($"已清除所有设备的重启状态和计时器");
+            NLogHelper.LogInfo($"已清除所有设备的重启状态和计时器");
         }
     }
 
@@ -1204,7 +1204,7 @@ public class DeviceManager
                     // 检查设备是否仍在重启列表中
                     if (_restartingDevices.ContainsKey(deviceSn))
                     {
-                        Brireria.Base.Log.NLogHelper.LogInfo($"设备{deviceSn}重启等待120秒超时，从重启列表中移除");
+                        NLogHelper.LogInfo($"设备{deviceSn}重启等待120秒超时，从重启列表中移除");
                         RemoveRestartingDevice(deviceSn);
                         // 重置设备操作状态为正常
                         UpdateDeviceAction(deviceSn, DeviceAction.None);
@@ -1218,7 +1218,7 @@ public class DeviceManager
 
             _deviceRestartTimers[deviceSn] = timer;
             timer.Start();
-            Brireria.Base.Log.NLogHelper.LogInfo($"设备{deviceSn}的120秒重启计时器已启动（使用后台线程定时器，不依赖UI线程）");
+            NLogHelper.LogInfo($"设备{deviceSn}的120秒重启计时器已启动（使用后台线程定时器，不依赖UI线程）");
         }
     }
 
@@ -1234,7 +1234,7 @@ public class DeviceManager
                 timer.Stop();
                 timer.Dispose();
                 _deviceRestartTimers.Remove(deviceSn);
-                Brireria.Base.Log.NLogHelper.LogInfo($"设备{deviceSn}的重启计时器已停止");
+                NLogHelper.LogInfo($"设备{deviceSn}的重启计时器已停止");
             }
         }
     }
