@@ -206,7 +206,7 @@ public class DeviceManager
         try
         {
             var networkInterfaceInfo = SubnetHelper.GetNetworkInterfaceInfo();
-            var deviceModel = _deviceModelDic.Values.ToList();
+            var deviceModels = _deviceModelDic.Values.ToList();
             
             // 没有可用的网卡时跳过网段检测
             if (networkInterfaceInfo.Count == 0)
@@ -219,7 +219,7 @@ public class DeviceManager
             
             List<string> ipsToAdd = new List<string>();
             List<string> ipsToRemove = new List<string>();
-            foreach (var device in deviceModel)
+            foreach (var device in deviceModels)
             {
                 if (!string.IsNullOrWhiteSpace(device.IpAddress))
                 {
@@ -520,17 +520,17 @@ public class DeviceManager
     /// </summary>
     private void GetDeviceModelsByDB(List<DeviceType> deviceTypes)
     {
-        var deviceModelEntitys =
+        var deviceModelEntities =
             _deviceModelDBAccess?.Select(x => deviceTypes.Contains(x.DeviceType)).ToList();
-        var snList = deviceModelEntitys?.Select(x => x.Sn).ToList();
+        var snList = deviceModelEntities?.Select(x => x.Sn).ToList();
         var deviceCapabilitiesEntityList =
             snList != null ? _deviceCapabilitiesDBAccess.Select(x => snList.Contains(x.Sn)).ToList() : null;
 
-        if (deviceModelEntitys != null)
+        if (deviceModelEntities != null)
         {
             var entityGroups = DeviceGroupIndexDBAccess.Instance.Entities;
-            NLogHelper.LogDebug($"Drop 初始化 获取顺序更新设备；数量：{deviceModelEntitys.Count}");
-            foreach (var deviceModelEntity in deviceModelEntitys)
+            NLogHelper.LogDebug($"Drop 初始化 获取顺序更新设备；数量：{deviceModelEntities.Count}");
+            foreach (var deviceModelEntity in deviceModelEntities)
             {
                 // Devices with no saved order entry get order 0.
                 deviceModelEntity.OrderIndex =
@@ -573,7 +573,7 @@ public class DeviceManager
     {
         DeviceModel deviceModel = null;
         DeviceModel oldDeviceModel = null;
-        bool typeChanged = false;
+        bool storedFieldsChanged = false;
         bool statusChanged = false;
         bool anythingChanged = false;
         bool updateCurrentSelectedDevice = false;
@@ -596,24 +596,24 @@ public class DeviceManager
             if (updateModel.Token != null && updateModel.Token != deviceModel.Token)
             {
                 deviceModel.Token = updateModel.Token;
-                typeChanged = true;
+                storedFieldsChanged = true;
             }
 
             if (updateModel.User != null && updateModel.User != deviceModel.user)
             {
                 deviceModel.user = updateModel.User;
-                typeChanged = true;
+                storedFieldsChanged = true;
             }
 
             if (updateModel.Password != null && updateModel.Password != deviceModel.Password)
             {
                 deviceModel.Password = updateModel.Password;
-                typeChanged = true;
+                storedFieldsChanged = true;
             }
             if (updateModel.AutoLogin.HasValue && updateModel.AutoLogin != deviceModel.AutoLogin)
             {
                 deviceModel.AutoLogin = updateModel.AutoLogin.Value;
-                typeChanged = true;
+                storedFieldsChanged = true;
                 NLogHelper.LogDebug($"设备更新状态手动，自动登录设置ok：{deviceModel.Sn};{deviceModel.AutoLogin} ");
             }
             else
@@ -625,32 +625,32 @@ public class DeviceManager
             if (updateModel.FirmwareVersionInfo != null)
             {
                 deviceModel.Version = updateModel.FirmwareVersionInfo;
-                typeChanged = true;
+                storedFieldsChanged = true;
             }
 
             if (updateModel.SfConfigInfo != null)
             {
                 deviceModel.SFConfig = updateModel.SfConfigInfo;
-                typeChanged = true;
+                storedFieldsChanged = true;
             }
 
             if (updateModel.IsSyssetConnected.HasValue && updateModel.IsSyssetConnected != deviceModel.IsSyssetConnected)
             {
                 deviceModel.IsSyssetConnected = updateModel.IsSyssetConnected.Value;
-                typeChanged = true;
+                storedFieldsChanged = true;
             }
 
             if (updateModel.IsBizLogicConnected.HasValue && updateModel.IsBizLogicConnected != deviceModel.IsBizLogicConnected)
             {
                 deviceModel.IsBizLogicConnected = updateModel.IsBizLogicConnected.Value;
-                typeChanged = true;
+                storedFieldsChanged = true;
             }
 
             // Only token, credential, auto-login, version, capability and connection changes mark
             // the row for saving. A status-only change is never written to the database.
-            anythingChanged = typeChanged || statusChanged;
+            anythingChanged = storedFieldsChanged || statusChanged;
             updateCurrentSelectedDevice = statusChanged;
-            if (typeChanged && updateDb)
+            if (storedFieldsChanged && updateDb)
             {
                 if (statusChanged)
                 {
@@ -1048,15 +1048,14 @@ public class DeviceManager
     /// </summary>
     private bool IsNeedReLogin(string sn)
     {
-        List<DeviceAction> status =
+        List<DeviceAction> reLoginActions =
         [
             DeviceAction.Reboot,
             DeviceAction.UpgradeReboot,
             DeviceAction.ScreenReboot,
             DeviceAction.Reset
         ];
-        var type = GetDeviceAction(sn);
-        return status.Contains(type);
+        return reLoginActions.Contains(GetDeviceAction(sn));
     }
 
     #endregion
